@@ -18,6 +18,12 @@ using GTA;
  		}
  	}
 
+ 	enum Mood
+ 	{
+ 		Happy,
+ 		Angry
+ 	}
+
  	/// <summary>
  	/// Picks a random gesture for a mood. Each names array is paired by index with its sets array,
  	/// so both must stay the same length and in the same order.
