@@ -258,6 +258,7 @@ namespace PlayerMovement
             // One handler takes every key press. Dances, gestures, rolls, slides and crawl are all
             // started from there.
             KeyDown += Main_KeyDown;
+            Tick += DanceDebugTick;
 
             //****SETTINGS*****
 
@@ -319,7 +320,7 @@ namespace PlayerMovement
             {
                 if (!audience[i].Exists())
                 {
-                    audience.RemoveAt(i);
+                    RemoveFromAllLists(i);
                     continue;
                 }
 
@@ -394,7 +395,7 @@ namespace PlayerMovement
             {
                 if (!audience[i].Exists())
                 {
-                    audience.RemoveAt(i);
+                    RemoveFromAllLists(i);
                     continue;
                 }
                 if (CleanDeadAudience(i)) continue;
@@ -432,9 +433,8 @@ namespace PlayerMovement
                         audience[i].Task.ClearAllImmediately();
                     }
 
-                    // Only audience is trimmed here. The ped has already been put on gaveMoneyList
-                    // inside DropMoney.
-                    audience.RemoveAt(i);
+                    // The ped has already been put on gaveMoneyList inside DropMoney.
+                    RemoveFromAllLists(i);
                 }
             }
         }

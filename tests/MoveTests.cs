@@ -51,6 +51,13 @@ namespace PlayerMovement.Tests
             }
         }
 
+        /// <summary>The debug lines' GoTo positions of one ped type, in the order they were shown.</summary>
+        static string[] DebugSpots(string output, string type)
+        {
+            return Regex.Matches(output, "Type: " + type + @" GoToTime: \d+ Gto Pos: (\(.*\))")
+                .Cast<Match>().Select(line => line.Groups[1].Value).ToArray();
+        }
+
         [Fact]
         public void PartyDanceGathersFacingPedsAndLetsThemGoWhenItStops()
         {
@@ -73,6 +80,21 @@ namespace PlayerMovement.Tests
         }
 
         [Fact]
+        public void PartyMemberThatVanishesLeavesTheOthersTheirOwnRowsAndDebugLines()
+        {
+            string output = Run("ped ann female 0 3 180 0", "ped bob male 0 15 180 0", "key OemQuestion", "frames 1", "gone ann", "frames 60");
+            string firstDebugText = Regex.Match(output, "text: (Type: .*\n)+").Value;
+            string[] bobSpots = DebugSpots(output, "CivMale");
+
+            Assert.Equal(2, Regex.Matches(firstDebugText, "Type: ").Count);
+            Assert.Single(DebugSpots(firstDebugText, "CivFemale"));
+            Assert.True(bobSpots.Length > 1);
+            Assert.All(bobSpots, spot => Assert.Equal(bobSpots[0], spot));
+            Assert.Matches("bob plays amb@watch_melee/cheer_on_fight_[a-e]", output);
+            Assert.DoesNotMatch("bob plays (amb@dance|missdwayne3)", output);
+        }
+
+        [Fact]
         public void DanceForMoneyTakesEachTippersCashOnceAndClearsThePiles()
         {
             string output = Run(
@@ -83,6 +105,19 @@ namespace PlayerMovement.Tests
                 "player money: 40", "CJ_CASH_PILE_1 dropped by bob", "text: I'll be here all week", "CJ_CASH_PILE_1 deleted");
             Assert.Single(Regex.Matches(output, "in bob's RightHand"));
             Assert.True(DistanceToPlayer("bob") <= 2f);
+        }
+
+        [Fact]
+        public void TipperWhoPaidLeavesTheNextTipperItsOwnRow()
+        {
+            string output = Run(
+                "ped ann female 0 4 180 10", Repeat("key OemPeriod", 15),
+                "ped bob male 0 19 180 20", Repeat("key OemPeriod", 15), "frames 100");
+            string[] bobSpots = DebugSpots(output, "CivMale");
+
+            AssertInOrder(output, "player money: 10", "player money: 30");
+            Assert.True(bobSpots.Length > 1);
+            Assert.All(bobSpots, spot => Assert.Equal(bobSpots[0], spot));
         }
 
         [Theory]
