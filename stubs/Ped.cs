@@ -139,7 +139,7 @@ namespace GTA
         internal void Frame()
         {
             if (animationName != null) animationTime = Math.Min(1f, animationTime + AnimationStep);
-            if (walkTarget == null) return;
+            if (walkTarget == null || !isAliveAndWell) return;
 
             Vector3 target = walkTarget.Value;
             float distance = Position.DistanceTo(target);
