@@ -576,7 +576,8 @@ namespace PlayerMovement
 
             audience.Add(ped);
             goToTimes.Add(Game.GameTime);
-            // Every tipper plays the same give animation. DropMoney waits for it to reach its end.
+            // Every tipper plays the same give animation. DropMoney waits for it to reach its end
+            // or stop.
             animPlayingList.Add(new AnimationInfo(new AnimationSet("amb@beg_standing"), "give_obj"));
 
             //The following code makes them run to a certain point.
@@ -700,14 +701,15 @@ namespace PlayerMovement
         private void DropMoney(int i, GTA.Object drop)
         {
             // Waits until the give animation is playing, then until its normalised time reaches 1,
-            // the end of the clip. Only then are the ped's cash moved to the player and the ped's
-            // money set to 0.
+            // the end of the clip, or until it stops playing (the ped was killed or interrupted).
+            // Only then are the ped's cash moved to the player and the ped's money set to 0.
             while (!audience[i].Animation.isPlaying(animPlayingList[i].AnimSet, animPlayingList[i].Name))
             {
                 audience[i].Animation.Play(animPlayingList[i].AnimSet, animPlayingList[i].Name, 1f, AnimationFlags.Unknown01);
                 Wait(0);
             }
-            while (audience[i].Animation.GetCurrentAnimationTime(animPlayingList[i].AnimSet, animPlayingList[i].Name) < 1f)
+            while (audience[i].Animation.isPlaying(animPlayingList[i].AnimSet, animPlayingList[i].Name)
+                && audience[i].Animation.GetCurrentAnimationTime(animPlayingList[i].AnimSet, animPlayingList[i].Name) < 1f)
             {
                 Wait(0);
             }

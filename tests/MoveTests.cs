@@ -108,7 +108,7 @@ namespace PlayerMovement.Tests
         }
 
         [Fact]
-        public void TipperWhoPaidLeavesTheNextTipperItsOwnRow()
+        public void TipperWhoPaidOrVanishedLeavesTheNextTipperItsOwnRow()
         {
             string output = Run(
                 "ped ann female 0 4 180 10", Repeat("key OemPeriod", 15),
@@ -116,6 +116,15 @@ namespace PlayerMovement.Tests
             string[] bobSpots = DebugSpots(output, "CivMale");
 
             AssertInOrder(output, "player money: 10", "player money: 30");
+            Assert.True(bobSpots.Length > 1);
+            Assert.All(bobSpots, spot => Assert.Equal(bobSpots[0], spot));
+
+            output = Run(
+                "ped ann female 0 15 180 10", Repeat("key OemPeriod", 15),
+                "ped bob male 0 19 180 20", Repeat("key OemPeriod", 15), "frames 1", "gone ann", "frames 60");
+            bobSpots = DebugSpots(output, "CivMale");
+
+            Assert.Contains("player money: 20", output);
             Assert.True(bobSpots.Length > 1);
             Assert.All(bobSpots, spot => Assert.Equal(bobSpots[0], spot));
         }
