@@ -28,10 +28,10 @@ namespace PlayerMovement
         //Cover dive names
         private const string DIVE_ROLL_HIGH = "high_l_pistol";
         private const string DIVE_ROLL_LOW = "low_l_pistol";
-        private const string SLIDE_HIGH_1 = "high_l_rifle";
-        private const string SLIDE_HIGH_2 = "high_r_rifle";
-        private const string SLIDE_LOW_1 = "low_l_rifle";
-        private const string SLIDE_LOW_2 = "low_r_rifle";
+        private const string SLIDE_HIGH_LEFT = "high_l_rifle";
+        private const string SLIDE_HIGH_RIGHT = "high_r_rifle";
+        private const string SLIDE_LOW_LEFT = "low_l_rifle";
+        private const string SLIDE_LOW_RIGHT = "low_r_rifle";
 
         //Vaulting
         private const string VAULT_START = "vault_start";
@@ -556,14 +556,14 @@ namespace PlayerMovement
 
             //The following code makes them run to a certain point.
             //They stop when they are within a certain distance of that point.
-            Vector3 temp = Game.LocalPlayer.Character.Position.Around(2.5f);
-            goToPositions.Add(temp);
+            Vector3 spot = Game.LocalPlayer.Character.Position.Around(2.5f);
+            goToPositions.Add(spot);
 
             // A ped already within 3 units gets no GoTo, so AudienceTick moves it straight on to
             // turning.
             if (ped.Position.DistanceTo(Game.LocalPlayer.Character.Position) > 3f)
             {
-                ped.Task.GoTo(temp);
+                ped.Task.GoTo(spot);
             }
         }
 
@@ -582,12 +582,12 @@ namespace PlayerMovement
 
             //The following code makes them run to a certain point.
             //They stop when they are within a certain distance of that point.
-            Vector3 temp = Game.LocalPlayer.Character.Position.Around(1.5f);
-            goToPositions.Add(temp);
+            Vector3 spot = Game.LocalPlayer.Character.Position.Around(1.5f);
+            goToPositions.Add(spot);
 
             if (ped.Position.DistanceTo(Game.LocalPlayer.Character.Position) > 1f)
             {
-                ped.Task.GoTo(temp);
+                ped.Task.GoTo(spot);
             }
         }
 
@@ -647,9 +647,9 @@ namespace PlayerMovement
                 Tick += AudienceTick;
             }
 
-            AnimationInfo temp = ChooseDance();
-            currentDance = temp.AnimSet;
-            currentDanceName = temp.Name;
+            AnimationInfo dance = ChooseDance();
+            currentDance = dance.AnimSet;
+            currentDanceName = dance.Name;
 
             StartAnimOnPlayer(currentDance, currentDanceName, 1f, AnimationFlags.Unknown11 | AnimationFlags.Unknown01);
 
@@ -679,9 +679,9 @@ namespace PlayerMovement
                 Tick += DanceForMoneyTick;
             }
 
-            AnimationInfo temp = ChooseDance();
-            currentDance = temp.AnimSet;
-            currentDanceName = temp.Name;
+            AnimationInfo dance = ChooseDance();
+            currentDance = dance.AnimSet;
+            currentDanceName = dance.Name;
 
             StartAnimOnPlayer(currentDance, currentDanceName, 1f, AnimationFlags.Unknown11 | AnimationFlags.Unknown01);
 
@@ -758,13 +758,13 @@ namespace PlayerMovement
             }
             if (e.Key == HAPPY_GESTURE_KEY)
             {
-                AnimationInfo temp = Gestures.GetGestureInfo(Mood.Happy);
-                Game.LocalPlayer.Character.Animation.Play(temp.AnimSet, temp.Name, 3.5f, AnimationFlags.Unknown11 | AnimationFlags.Unknown09);
+                AnimationInfo gesture = Gestures.GetGestureInfo(Mood.Happy);
+                Game.LocalPlayer.Character.Animation.Play(gesture.AnimSet, gesture.Name, 3.5f, AnimationFlags.Unknown11 | AnimationFlags.Unknown09);
             }
             if (e.Key == ANGRY_GESTURE_KEY)
             {
-                AnimationInfo temp = Gestures.GetGestureInfo(Mood.Angry);
-                Game.LocalPlayer.Character.Animation.Play(temp.AnimSet, temp.Name, 3.5f, AnimationFlags.Unknown11 | AnimationFlags.Unknown09);
+                AnimationInfo gesture = Gestures.GetGestureInfo(Mood.Angry);
+                Game.LocalPlayer.Character.Animation.Play(gesture.AnimSet, gesture.Name, 3.5f, AnimationFlags.Unknown11 | AnimationFlags.Unknown09);
             }
             if (e.Key == ROLL_KEY)
             {
@@ -931,16 +931,16 @@ namespace PlayerMovement
 
                 // An even coin flip picks the left or right variant. The high pair is used with a
                 // weapon from ArmedRifle, the low pair otherwise.
-                bool randomBool = random.Next(0, 2) == 0;
+                bool slideLeft = random.Next(0, 2) == 0;
 
                 string slideName = 
                     armedRifle
-                    ? randomBool
-                        ? SLIDE_HIGH_1
-                        : SLIDE_HIGH_2
-                    : randomBool
-                        ? SLIDE_LOW_1
-                        : SLIDE_LOW_2;
+                    ? slideLeft
+                        ? SLIDE_HIGH_LEFT
+                        : SLIDE_HIGH_RIGHT
+                    : slideLeft
+                        ? SLIDE_LOW_LEFT
+                        : SLIDE_LOW_RIGHT;
 
                 StartAnimOnPlayer(coverDiveAnims, slideName, 3.5f, AnimationFlags.Unknown11 | AnimationFlags.Unknown01);
 
