@@ -289,7 +289,7 @@ namespace PlayerMovement
 
             for (int i = 0; i < audience.Count; i++)
             {
-                string temp =
+                debugText +=
                 "Type: " +
                 audience[i].PedType +
                 " GoToTime: " +
@@ -297,8 +297,6 @@ namespace PlayerMovement
                 " Gto Pos: " +
                 goToPositions[i] +
                 Environment.NewLine;
-
-                debugText = debugText + temp;
             }
 
             Game.DisplayText(debugText);
@@ -422,8 +420,7 @@ namespace PlayerMovement
                 {
                     // DropMoney blocks until the give animation finishes, so other tippers wait
                     // until this one is done.
-                    GTA.Object money = CreateMoney(i);
-                    DropMoney(i, money);
+                    DropMoney(i, CreateMoney(i));
 
                     audience[i].NoLongerNeeded();
 
@@ -927,14 +924,12 @@ namespace PlayerMovement
             // Slides and dive-rolls only happen above a speed of 3. Anything slower does nothing.
             if (Game.LocalPlayer.Character.Velocity.Length() > 3.0f)
             {
-                bool armedRifle = ArmedRifle();
-
                 // An even coin flip picks the left or right variant. The high pair is used with a
                 // weapon from ArmedRifle, the low pair otherwise.
                 bool slideLeft = random.Next(0, 2) == 0;
 
                 string slideName = 
-                    armedRifle
+                    ArmedRifle()
                     ? slideLeft
                         ? SLIDE_HIGH_LEFT
                         : SLIDE_HIGH_RIGHT
@@ -961,13 +956,9 @@ namespace PlayerMovement
 
         private void DiveRoll()
         {
-            Vector3 velocity = Game.LocalPlayer.Character.Velocity;
-
-            if (velocity.Length() > 3.0f)
+            if (Game.LocalPlayer.Character.Velocity.Length() > 3.0f)
             {
-                bool crouched = PlayerIsCrouched();
-
-                string diveName = crouched ? DIVE_ROLL_LOW : DIVE_ROLL_HIGH;
+                string diveName = PlayerIsCrouched() ? DIVE_ROLL_LOW : DIVE_ROLL_HIGH;
 
                 float timeToWait = 0.75f;
                 StartAnimOnPlayer(coverDiveAnims, diveName, 3.5f, AnimationFlags.Unknown11 | AnimationFlags.Unknown01);
