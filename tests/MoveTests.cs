@@ -120,7 +120,7 @@ namespace PlayerMovement.Tests
             Assert.All(bobSpots, spot => Assert.Equal(bobSpots[0], spot));
 
             output = Run(
-                "ped ann female 0 15 180 10", Repeat("key OemPeriod", 15),
+                "ped ann female 0 19.5 180 10", Repeat("key OemPeriod", 15),
                 "ped bob male 0 19 180 20", Repeat("key OemPeriod", 15), "frames 1", "gone ann", "frames 60");
             bobSpots = DebugSpots(output, "CivMale");
 
