@@ -437,10 +437,11 @@ namespace PlayerMovement
         }
 
         /// <summary>
-        /// Removes the ticking every update
+        /// Checked every update: once the player's dance has stopped, removes the tick and releases
+        /// the audience.
         /// </summary>
-        /// <param name="tick"></param>
-        /// <returns>If true, the while function should return itself.</returns>
+        /// <param name="tick">The dance's tick handler.</param>
+        /// <returns>If true, the dance has ended and the calling tick should return.</returns>
         private bool EndDance(EventHandler tick)
         {
             if (!Game.LocalPlayer.Character.Animation.isPlaying(currentDance, currentDanceName))
@@ -714,7 +715,7 @@ namespace PlayerMovement
             Game.LocalPlayer.Money += audience[i].Money;
             audience[i].Money = 0;
 
-            //Don't allow to pickup the right again
+            //Don't allow this ped to be picked as a tipper again
             gaveMoneyList.Add(audience[i]);
 
             // The pile is detached so it drops at the ped's hand. It stays in the world until the
